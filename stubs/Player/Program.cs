@@ -250,7 +250,7 @@ internal static class Program
             foreach (var ui in plugins.OfType<IUIEffectPlugin>())
                 ui.Render(renderer, mouseX, mouseY);
             if (renderer.Tooltip is var (text, tx, ty))
-                DrawText(r, font, text, tx + 12, ty + 20, false);
+                DrawText(r, font, text, tx + 12, ty + 20, false, winW);
             renderer.Tooltip = null;
             SDL.SDL_RenderPresent(r);
 
@@ -329,8 +329,8 @@ internal static class Program
         SDL.SDL_RenderFillRect(r, ref back);
     }
 
-    /// <summary>White text on a dark box at (x, y), or centred on x.</summary>
-    private static void DrawText(nint r, nint font, string text, int x, int y, bool centred)
+    /// <summary>White text on a dark box at (x, y), or centred on x, kept left of maxRight.</summary>
+    private static void DrawText(nint r, nint font, string text, int x, int y, bool centred, int maxRight = int.MaxValue)
     {
         if (font == nint.Zero || text.Length == 0) return;
         nint surface = SDL_ttf.TTF_RenderUTF8_Blended(font, text, new SDL.SDL_Color { r = 255, g = 255, b = 255, a = 255 });
@@ -338,7 +338,7 @@ internal static class Program
         nint tex = SDL.SDL_CreateTextureFromSurface(r, surface);
         var size = Marshal.PtrToStructure<SDL.SDL_Surface>(surface);
         SDL.SDL_FreeSurface(surface);
-        var dst = new SDL.SDL_Rect { x = centred ? x - size.w / 2 : x, y = y, w = size.w, h = size.h };
+        var dst = new SDL.SDL_Rect { x = Math.Min(centred ? x - size.w / 2 : x, maxRight - size.w - 8), y = y, w = size.w, h = size.h };
         var box = new SDL.SDL_Rect { x = dst.x - 8, y = dst.y - 4, w = dst.w + 16, h = dst.h + 8 };
         SDL.SDL_SetRenderDrawBlendMode(r, SDL.SDL_BlendMode.SDL_BLENDMODE_BLEND);
         SDL.SDL_SetRenderDrawColor(r, 0, 0, 0, 170);

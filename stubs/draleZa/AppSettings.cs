@@ -17,7 +17,8 @@ public sealed class AppSettings
 public static class AppSettingsManager
 {
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "draleZa", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "draleZa", "settings.json");
 
     public static AppSettings Load()
     {
