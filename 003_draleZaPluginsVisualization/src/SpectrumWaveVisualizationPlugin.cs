@@ -118,7 +118,7 @@ namespace draleZa.Plugins.Visualization
                     int x1 = xBase + (int)(i * colH / BinCount);
                     int x2 = xBase + (int)((i + 1) * colH / BinCount);
 
-                    SDL.SDL_SetRenderDrawColor(renderer, green, blue, alpha, red);
+                    SDL.SDL_SetRenderDrawColor(renderer, red, green, blue, alpha);
                     SDL.SDL_RenderDrawLine(renderer, x1, y1, x2, y2);
                 }
             }
