@@ -987,7 +987,8 @@ internal sealed class IntroDetector : IDisposable
             }
 
             // With nSib siblings compared against the reference, at least half must vote, and
-            // never fewer than 2; for 3 siblings, 3/2 = 1 is raised to 2.
+            // never fewer than 2; for 3 siblings, 3/2 = 1 is raised to 2. The reference is one of
+            // the votes, as it is one of the fingerprints counted in the validation below.
             int threshold = Math.Max(2, nSib / 2);
 
             // Ciągle przedziały gdzie większość rodzeństwa głosuje → wspólny start i koniec czołówki
@@ -995,7 +996,7 @@ internal sealed class IntroDetector : IDisposable
             int voteStart = -1;
             for (int i = 0; i < refLen; i++)
             {
-                if (voteCount[i] >= threshold)
+                if (voteCount[i] + 1 >= threshold)
                 {
                     if (voteStart < 0) voteStart = i;
                 }

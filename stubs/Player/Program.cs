@@ -89,8 +89,19 @@ internal static class Program
         {
             foreach (var p in plugins.OfType<IDisposable>())
                 p.Dispose();
+            // A player keeps running after a track; this one exits, so background work the plugins
+            // started (the intro plugin's fingerprint upload) gets up to 2 s to finish.
+            for (int i = 0; i < 40 && (ThreadPool.PendingWorkItemCount > 0 || BusyPoolThreads() > 0); i++)
+                Thread.Sleep(50);
         }
         return 0;
+    }
+
+    private static int BusyPoolThreads()
+    {
+        ThreadPool.GetMaxThreads(out int max, out _);
+        ThreadPool.GetAvailableThreads(out int available, out _);
+        return max - available;
     }
 
     private static List<object> LoadPlugins()
