@@ -43,7 +43,7 @@ internal static class Footage
         }
         Array.Fill(frame, (byte)16);
         for (int y = 30; y < 40; y++)
-            for (int x = 20 + (int)t % 8; x < 100; x += 2)
+            for (int x = 20 + 2 * ((int)t % 4); x < 100; x += 2)
                 frame[y * W + x] = 235;
     };
 
@@ -159,5 +159,94 @@ public class FilmIntroTests
         Assert.InRange(range.end, 14.5, 16.5);
         Assert.Empty(shortTitles.IntroRanges);
         Assert.Empty(disabled.IntroRanges);
+    }
+}
+
+public class IntroRuleTests
+{
+    /// <summary>Checks frames at half-second clock steps straight into a detector (no wall-clock pacing).</summary>
+    private static void Feed(IntroDetector detector, Action<byte[], double> picture, double from, double to)
+    {
+        var frame = new byte[Footage.W * Footage.H];
+        var handle = GCHandle.Alloc(frame, GCHandleType.Pinned);
+        try
+        {
+            for (double t = from; t < to; t += 0.5)
+            {
+                picture(frame, t);
+                detector.Check(handle.AddrOfPinnedObject(), Footage.W, Footage.H, Footage.W, t, 60);
+            }
+        }
+        finally
+        {
+            handle.Free();
+        }
+    }
+
+    /// <summary>Saves a 40 s fingerprint whose film titles make the range 0–15 s.</summary>
+    private static List<(double Start, double End)> SaveFingerprint(string series, string episode)
+    {
+        using var detector = new IntroDetector { SampleIntervalMs = 0 };
+        detector.SetSeriesContext(series, episode);
+        Feed(detector, Footage.Film(15), 0, 40);
+        return detector.IntroRanges.ToList();
+    }
+
+    [Fact]
+    public void ASavedFingerprintKeepsItsSamplesAndRanges()
+    {
+        var ranges = SaveFingerprint("Rules Show", "A");
+        Assert.Equal([(0d, 15d)], ranges);
+
+        using var same = new IntroDetector();
+        same.SetSeriesContext("Rules Show", "A");
+        Assert.Equal(ranges, same.IntroRanges);
+        Assert.Equal(0, same.SiblingCount);
+
+        using var sibling = new IntroDetector();
+        sibling.SetSeriesContext("Rules Show", "B");
+        Assert.Equal(1, sibling.SiblingCount);
+        Assert.Empty(sibling.IntroRanges);
+    }
+
+    [Fact]
+    public void TruncatedOrForeignFingerprintFilesAreIgnored()
+    {
+        SaveFingerprint("Broken Show", "A");
+        string file = Assert.Single(Footage.FingerprintFiles("broken-show-"));
+        byte[] bytes = File.ReadAllBytes(file);
+        string dir = Path.GetDirectoryName(file)!;
+        File.WriteAllBytes(Path.Combine(dir, "truncated.ifp"), bytes[..(bytes.Length / 2)]);
+        File.WriteAllText(Path.Combine(dir, "foreign.ifp"), "not a fingerprint at all");
+
+        using var detector = new IntroDetector();
+        detector.SetSeriesContext("Broken Show", "C");
+        Assert.Equal(1, detector.SiblingCount);
+    }
+
+    [Fact]
+    public void FilmTitlesForgiveSixOtherSamplesAndMustStartInTheFirstFourMinutes()
+    {
+        using var gap = new IntroDetector { SampleIntervalMs = 0 };
+        Feed(gap, Footage.Film(6), 0, 9);
+        Feed(gap, Footage.Film(14), 9, 30);
+        Assert.Equal([(0d, 14d)], gap.IntroRanges);
+
+        using var split = new IntroDetector { SampleIntervalMs = 0 };
+        Feed(split, Footage.Film(6), 0, 9.5);
+        Feed(split, Footage.Film(16), 9.5, 30);
+        Assert.Empty(split.IntroRanges);
+
+        var late = new FilmIntroDetector();
+        var frame = new byte[Footage.W * Footage.H];
+        var handle = GCHandle.Alloc(frame, GCHandleType.Pinned);
+        (double, double)? found = null;
+        for (double t = 241; t < 270 && found == null; t += 0.5)
+        {
+            Footage.Film(260)(frame, t);
+            found = late.Check(handle.AddrOfPinnedObject(), Footage.W, Footage.H, Footage.W, t);
+        }
+        handle.Free();
+        Assert.Null(found);
     }
 }
