@@ -237,16 +237,8 @@ public class IntroRuleTests
         Feed(split, Footage.Film(16), 9.5, 30);
         Assert.Empty(split.IntroRanges);
 
-        var late = new FilmIntroDetector();
-        var frame = new byte[Footage.W * Footage.H];
-        var handle = GCHandle.Alloc(frame, GCHandleType.Pinned);
-        (double, double)? found = null;
-        for (double t = 241; t < 270 && found == null; t += 0.5)
-        {
-            Footage.Film(260)(frame, t);
-            found = late.Check(handle.AddrOfPinnedObject(), Footage.W, Footage.H, Footage.W, t);
-        }
-        handle.Free();
-        Assert.Null(found);
+        using var late = new IntroDetector { SampleIntervalMs = 0 };
+        Feed(late, Footage.Film(260), 241, 270);
+        Assert.Empty(late.IntroRanges);
     }
 }
