@@ -183,12 +183,13 @@ public class IntroRuleTests
         }
     }
 
-    /// <summary>Saves a 40 s fingerprint whose film titles make the range 0–15 s.</summary>
-    private static List<(double Start, double End)> SaveFingerprint(string series, string episode)
+    /// <summary>Saves a fingerprint of the picture (by default 40 s whose film titles make the range 0–15 s).</summary>
+    private static List<(double Start, double End)> SaveFingerprint(string series, string episode,
+        Action<byte[], double>? picture = null, double seconds = 40)
     {
         using var detector = new IntroDetector { SampleIntervalMs = 0 };
         detector.SetSeriesContext(series, episode);
-        Feed(detector, Footage.Film(15), 0, 40);
+        Feed(detector, picture ?? Footage.Film(15), 0, seconds);
         return detector.IntroRanges.ToList();
     }
 
@@ -240,5 +241,65 @@ public class IntroRuleTests
         using var late = new IntroDetector { SampleIntervalMs = 0 };
         Feed(late, Footage.Film(260), 241, 270);
         Assert.Empty(late.IntroRanges);
+    }
+
+    [Fact]
+    public void ANewEpisodeTakesNoRangesFromTheLastEpisodesMatch()
+    {
+        SaveFingerprint("Stale Show", "E1", Footage.Episode(1));
+        using var detector = new IntroDetector { SampleIntervalMs = 0 };
+        detector.SetSeriesContext("Stale Show", "E2");
+        // At 13 s the background match finds the shared opening; the next track opens before it is taken.
+        Feed(detector, Footage.Episode(2), 0, 14);
+        Thread.Sleep(1000);
+        detector.Reset();
+        detector.SetSeriesContext("Stale Show", "E3");
+        Feed(detector, Footage.Episode(3, sharedSec: 0), 0, 14);
+        Assert.Empty(detector.IntroRanges);
+    }
+
+    [Fact]
+    public void ARangeThatTooFewFingerprintsConfirmIsNotWrittenBack()
+    {
+        // Of seven episodes only the two longest open with the same 20 s still picture: the
+        // analysis asks 3 fingerprints to confirm it, and only those 2 do.
+        Action<byte[], double> Still(int episode) => (frame, t) =>
+        {
+            if (t < 20) Array.Fill(frame, (byte)128);
+            else Footage.Episode(episode, sharedSec: 0)(frame, t);
+        };
+        SaveFingerprint("Still Show", "A", Still(1), 45);
+        SaveFingerprint("Still Show", "B", Still(2));
+        for (int episode = 3; episode <= 7; episode++)
+            SaveFingerprint("Still Show", $"E{episode}", Footage.Episode(episode, sharedSec: 0));
+
+        using (var detector = new IntroDetector { SampleIntervalMs = 0 })
+        {
+            detector.SetSeriesContext("Still Show", "E8");
+            Thread.Sleep(5000);
+            Feed(detector, Footage.Episode(8, sharedSec: 0), 0, 31);
+            Thread.Sleep(1000);
+        }
+
+        using var b = new IntroDetector();
+        b.SetSeriesContext("Still Show", "B");
+        Assert.Empty(b.IntroRanges);
+    }
+
+    [Fact]
+    public void AnotherSeriesOpenedBeforeTheServerAnsweredGetsNoSiblingsFromIt()
+    {
+        var server = new MediaServerClient(Directory.CreateTempSubdirectory("draleZa-server-").FullName);
+        SaveFingerprint("Old Show", "E1");
+        byte[] fingerprint = File.ReadAllBytes(Assert.Single(Footage.FingerprintFiles("old-show-")));
+        for (int episode = 1; episode <= 5; episode++)
+            server.UploadIntroFingerprintAsync("Old Show", $"E{episode}", Convert.ToBase64String(fingerprint)).Wait();
+
+        using var detector = new IntroDetector();
+        detector.SetServerClient(server);
+        detector.SetSeriesContext("Old Show", "E6");
+        detector.SetSeriesContext("New Show", "E1");
+        Thread.Sleep(1000);
+        Assert.Equal(0, detector.SiblingCount);
     }
 }

@@ -103,4 +103,12 @@ public class VisualizationTests
         var silent = Draw(new WaveformVisualizationPlugin(), new byte[1764 * 4], 1);
         Assert.NotEqual(loud, silent);
     }
+
+    [Fact]
+    public void SpectrumWaveDrawsItsNewestHistoryRowInRedGreenBlueOrder()
+    {
+        // The newest row is red 40, green 110, blue 100, and stands above the live wave at the tone's bin.
+        var pixels = Draw(new SpectrumWaveVisualizationPlugin(), Tone(1000, 1764, 2));
+        Assert.Contains(pixels, p => (p & 0xFFFFFF) == 0x286E64);
+    }
 }

@@ -53,6 +53,8 @@ public sealed class ThemeReloadPlugin : IUIEffectPlugin, IDisposable
 
     /// <summary>Poprzedni stan przycisku myszy – służy wykrywaniu "zwolnienia".</summary>
     private bool _prevMouseDown;
+    /// <summary>Whether the current press of the mouse button started over the button.</summary>
+    private bool _pressStartedOver;
     /// <summary>Czy kursor najedzony na przycisk.</summary>
     private bool _hovered;
     /// <summary>Czy przycisk wciśnięty go teraz.</summary>
@@ -83,8 +85,11 @@ public sealed class ThemeReloadPlugin : IUIEffectPlugin, IDisposable
         // Stan przycisku myszy
         bool mouseDown = (SDL.SDL_GetMouseState(out _, out _) & SDL.SDL_BUTTON(SDL.SDL_BUTTON_LEFT)) != 0;
 
+        // A press that starts elsewhere and is released over the button is not a click.
+        if (mouseDown && !_prevMouseDown) _pressStartedOver = _hovered;
+
         // Kliknięcie = "flanka opadająca": poprzednio wciśnięty, teraz puszczony = click.
-        if (_hovered && _prevMouseDown && !mouseDown)
+        if (_hovered && _prevMouseDown && !mouseDown && _pressStartedOver)
         {
             ReloadLayout(renderer);
             // The 600 here must match the 600 used to recover the flash start in DrawButton, or

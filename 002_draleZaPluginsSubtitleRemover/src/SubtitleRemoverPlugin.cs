@@ -240,10 +240,11 @@ public sealed class SubtitleRemoverPlugin : IUIEffectPlugin, IVideoFilterPlugin,
 
         var mouseState = SDL.SDL_GetMouseState(out _, out _);
         var mouseDown = (mouseState & SDL.SDL_BUTTON(SDL.SDL_BUTTON_LEFT)) != 0;
-        // A click toggles only on release over the button, detected from the previous frame's
-        // button state. The hover test uses the passed coordinates, but the button state is polled
-        // directly from SDL.
-        if (_hovered && _prevMouseDown && !mouseDown)
+        // A click toggles only on release over the button of a press that started over it,
+        // detected from the previous frame's button state. The hover test uses the passed
+        // coordinates, but the button state is polled directly from SDL.
+        if (mouseDown && !_prevMouseDown) _pressStartedOver = _hovered;
+        if (_hovered && _prevMouseDown && !mouseDown && _pressStartedOver)
         {
             SetEnabled(!_enabled);
         }
@@ -537,6 +538,7 @@ public sealed class SubtitleRemoverPlugin : IUIEffectPlugin, IVideoFilterPlugin,
     private bool _ttfInit;
     private bool _disposed;
     private bool _prevMouseDown;
+    private bool _pressStartedOver;
     private bool _hovered;
     private bool _pressed;
 

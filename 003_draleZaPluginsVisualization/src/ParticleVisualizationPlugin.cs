@@ -131,9 +131,9 @@ namespace draleZa.Plugins.Visualization
                 byte r = (byte)(80 + 175 * bass * brightness);
                 byte g = (byte)(60 + 195 * mid * brightness);
                 byte b = (byte)(120 + 135 * treble * brightness);
-                // Life can go slightly below 0 before the slot respawns. A negative value cast to
-                // byte here is not clamped.
-                byte a = (byte)(255 * brightness);
+                // Life can go slightly below 0 before the slot respawns, so the alpha is clamped
+                // at 0.
+                byte a = (byte)(255 * Math.Max(0f, brightness));
 
                 SDL.SDL_SetRenderDrawColor(renderer, r, g, b, a);
                 SDL.SDL_RenderDrawPoint(renderer, (int)_px[i], (int)_py[i]);

@@ -67,6 +67,9 @@ internal sealed class IntroDetector : IDisposable
     private long _siblingsChangedAt;
     private volatile List<(FpData Sib, double Start, double End)>? _pendingSibRanges;
     private volatile List<(double, double)>? _pendingCurRanges;
+    // Reset and SetSeriesContext raise it under the _siblings lock; background work remembers the
+    // value it started with and publishes nothing once it has changed.
+    private int _generation;
 
     /// <summary>Wykryte przedziały czołówek w bieżącym odcinku (sekundy).</summary>
     public List<(double Start, double End)> IntroRanges { get; } = new();
@@ -94,15 +97,16 @@ internal sealed class IntroDetector : IDisposable
     {
         // Zapisz poprzedni odcinek, gdy ma dość próbek — tak RAM jest zwalniany szybko
         // (zamiast trzymać sekwencję do samego Dispose).
-        SaveFingerprint();
+        lock (_siblings) SaveFingerprint();
         _seq.Clear();
-        lock (_siblings) _siblings.Clear();
+        lock (_siblings) { _siblings.Clear(); _generation++; }
         _shiftCacheDirty = true;
         _knownTryAtSeq.Clear();
         _loadedEpisodeKeys.Clear();
         _siblingAnalysisForCount = -1;
         _pendingSibRanges = null;
         _pendingCurRanges = null;
+        _pendingMatchRanges = null;
         _lastCheckTicks = 0;
         _lastMatchTicks = 0;
         _scanDone = false;
@@ -146,13 +150,14 @@ internal sealed class IntroDetector : IDisposable
         _episodeKey = episodeKey;
         _seriesDir = Path.Combine(RootDir, Sanitize(seriesKey));
 
-        lock (_siblings) _siblings.Clear(); // nowa seria - stare rodzeństwo trzeba wczytać od nowa
+        lock (_siblings) { _siblings.Clear(); _generation++; } // nowa seria - stare rodzeństwo trzeba wczytać od nowa
 
         _shiftCacheDirty = true;
         _knownTryAtSeq.Clear();
         _siblingAnalysisForCount = -1;
         _pendingSibRanges = null;
         _pendingCurRanges = null;
+        _pendingMatchRanges = null;
         _loadedEpisodeKeys.Clear();
         // Both the raw and the sanitized own key are recorded, so server entries for this episode
         // are not added as siblings.
@@ -203,10 +208,10 @@ internal sealed class IntroDetector : IDisposable
 
         // Pobierz fingerprinty z serwera — wzbogaca puli o odcinki skanowane przez innych użytkowników
         if (_server is { IsConnected: true })
-            _ = FetchServerFingerprintsAsync(seriesKey, episodeKey);
+            _ = FetchServerFingerprintsAsync(seriesKey, episodeKey, _generation);
     }
 
-    private async Task FetchServerFingerprintsAsync(string seriesKey, string episodeKey)
+    private async Task FetchServerFingerprintsAsync(string seriesKey, string episodeKey, int generation)
     {
         try
         {
@@ -216,37 +221,44 @@ internal sealed class IntroDetector : IDisposable
             int added = 0;
             int knownCount = 0;
 
-            foreach (var (ep, dataB64, _, _) in fps)
+            // The answer is taken under the _siblings lock, as the decoder thread changes the same
+            // lists under it; an answer for an episode or series that is no longer open is dropped.
+            lock (_siblings)
             {
-                var fp = DecodeIfpBase64(dataB64);
-                if (fp == null || fp.Samples.Length < MinSeqForSave) continue;
+                if (generation != _generation) return;
 
-                if (string.Equals(ep, ownEp, StringComparison.OrdinalIgnoreCase))
+                foreach (var (ep, dataB64, _, _) in fps)
                 {
-                    // Własny fingerprint z serwera — znane czołówki, nie rodzeństwo (patrz SetSeriesContext)
-                    if (fp.Ranges.Count > 0 && IntroRanges.Count == 0)
+                    var fp = DecodeIfpBase64(dataB64);
+                    if (fp == null || fp.Samples.Length < MinSeqForSave) continue;
+
+                    if (string.Equals(ep, ownEp, StringComparison.OrdinalIgnoreCase))
                     {
-                        foreach (var r in fp.Ranges) { IntroRanges.Add(r); IntroEnds.Add(r.End); }
-                        IntroRanges.Sort((a, b) => a.Start.CompareTo(b.Start));
-                        IntroEnds.Sort();
-                        IntroEndSeconds = fp.IntroEnd;
-                        knownCount++;
-                        Console.Error.WriteLine($"[Intro] Znane czołówki z fingerprintu serwera (odc. '{ep}'): {string.Join(", ", fp.Ranges.Select(r => $"{r.Start:F1}–{r.End:F1}s"))}");
+                        // Własny fingerprint z serwera — znane czołówki, nie rodzeństwo (patrz SetSeriesContext)
+                        if (fp.Ranges.Count > 0 && IntroRanges.Count == 0)
+                        {
+                            foreach (var r in fp.Ranges) { IntroRanges.Add(r); IntroEnds.Add(r.End); }
+                            IntroRanges.Sort((a, b) => a.Start.CompareTo(b.Start));
+                            IntroEnds.Sort();
+                            IntroEndSeconds = fp.IntroEnd;
+                            knownCount++;
+                            Console.Error.WriteLine($"[Intro] Znane czołówki z fingerprintu serwera (odc. '{ep}'): {string.Join(", ", fp.Ranges.Select(r => $"{r.Start:F1}–{r.End:F1}s"))}");
+                        }
+                        continue;
                     }
-                    continue;
+
+                    string sanitized = Sanitize(ep);
+                    // Episodes already loaded from local files, raw or sanitized, are not added a
+                    // second time.
+                    if (_loadedEpisodeKeys.Contains(ep) || _loadedEpisodeKeys.Contains(sanitized)) continue;
+
+                    lock (_siblings) _siblings.Add(fp);
+                    _siblingsChangedAt = Environment.TickCount64;
+                    _loadedEpisodeKeys.Add(ep);
+                    _loadedEpisodeKeys.Add(sanitized);
+                    added++;
+                    _shiftCacheDirty = true;
                 }
-
-                string sanitized = Sanitize(ep);
-                // Episodes already loaded from local files, raw or sanitized, are not added a
-                // second time.
-                if (_loadedEpisodeKeys.Contains(ep) || _loadedEpisodeKeys.Contains(sanitized)) continue;
-
-                lock (_siblings) _siblings.Add(fp);
-                _siblingsChangedAt = Environment.TickCount64;
-                _loadedEpisodeKeys.Add(ep);
-                _loadedEpisodeKeys.Add(sanitized);
-                added++;
-                _shiftCacheDirty = true;
             }
 
             Console.Error.WriteLine($"[Intro] Pobrano {fps.Count} fingerprintów z serwera ({added} dodanych jako rodzeństwo, {knownCount} ze znanym końcem czołówki)");
@@ -309,7 +321,7 @@ internal sealed class IntroDetector : IDisposable
         if (clock > ScanSeconds - 1 && !_scanDone)
         {
             _scanDone = true;
-            SaveFingerprint();
+            lock (_siblings) SaveFingerprint();
         }
 
         bool introFound = false;
@@ -319,11 +331,12 @@ internal sealed class IntroDetector : IDisposable
         if (filmIntroRange.HasValue)
         {
             var (introStart, introEnd) = filmIntroRange.Value;
-            introFound = AddOrMergeIntroRange(introStart, introEnd);
+            lock (_siblings) introFound = AddOrMergeIntroRange(introStart, introEnd);
         }
         
         // Matching needs at least 26 samples (about 13 s), which is more than MinRunSamples.
         if (_siblings.Count == 0 || _seq.Count < 26) return introFound;
+        int generation = _generation;
 
         // Analiza rodzeństw: wykrywanie na podstawie audio i sekwencji klatek
         // Analizuj po zebraniu wystarczającej ilości próbek dla wszystkich rodzeństw (60+)
@@ -337,14 +350,15 @@ internal sealed class IntroDetector : IDisposable
             // The worker gets array copies, because _seq and _siblings keep changing on this
             // thread.
             var cur0 = _seq.ToArray();
-            _ = Task.Run(() => AnalyzeSiblings(sibs, cur0));
+            _ = Task.Run(() => AnalyzeSiblings(sibs, cur0, generation));
         }
 
         // Dopasowywanie klatek jest kosztowne — tylko co 2s i w tle, nie na wątku dekodera.
         long now = Environment.TickCount64;
         if (now - _lastMatchTicks < 2000) return introFound;
         _lastMatchTicks = now;
-        bool addedRange = DrainPendingRanges() | introFound;
+        bool addedRange;
+        lock (_siblings) addedRange = DrainPendingRanges() | introFound;
         // Only one background match runs at a time; its result is picked up in a later Check
         // through _pendingMatchRanges.
         if (!_matchRunning)
@@ -358,7 +372,13 @@ internal sealed class IntroDetector : IDisposable
                 List<(double Start, double End)>? res = null;
                 try { res = MatchIntroRanges(cur, sibs); }
                 catch (Exception ex) { Console.Error.WriteLine("[Intro] MatchIntroRanges (tło) błąd: " + ex.Message); }
-                _pendingMatchRanges = res;
+                lock (_siblings)
+                {
+                    // A match that Reset or SetSeriesContext overtook gives no ranges, and the
+                    // shift cache and known-range marks it left behind are cleared again.
+                    if (generation == _generation) _pendingMatchRanges = res;
+                    else { _shiftCacheDirty = true; _knownTryAtSeq.Clear(); }
+                }
                 _matchRunning = false;
             });
         }
@@ -369,7 +389,7 @@ internal sealed class IntroDetector : IDisposable
             if (pending.Count > 0)
                 Console.Error.WriteLine($"[Intro] MatchIntroRanges: {pending.Count} kandydatów: [{string.Join(", ", pending.Select(r => $"{r.Start:F1}–{r.End:F1}"))}] (seq={_seq.Count}, siblings={_siblings.Count})");
             foreach (var (start, end) in pending)
-                addedRange |= AddOrMergeIntroRange(start, end);
+                lock (_siblings) addedRange |= AddOrMergeIntroRange(start, end);
         }
         // A changed range clears the saved flag, so the next SaveFingerprint writes the new
         // ranges.
@@ -862,7 +882,7 @@ internal sealed class IntroDetector : IDisposable
     /// co najmniej połowa rodzeństwa (min. 2), a potwierdzone przedziały dopisuje
     /// do fingerprintów.
     /// </summary>
-    private void AnalyzeSiblings(FpData[] sibs, (float sec, byte[] sig, byte rms)[] cur)
+    private void AnalyzeSiblings(FpData[] sibs, (float sec, byte[] sig, byte rms)[] cur, int generation)
     {
         try
         {
@@ -1033,6 +1053,7 @@ internal sealed class IntroDetector : IDisposable
                 // Walidacja: przedział musi potwierdzić co najmniej threshold fingerprintów
                 // (wliczając referencję).
                 int approved = 1;
+                var confirmed = new List<(FpData Sib, double Start, double End)>();
                 foreach (var sib in sibs)
                 {
                     if (ReferenceEquals(sib, refSib)) continue;
@@ -1066,8 +1087,7 @@ internal sealed class IntroDetector : IDisposable
                         validEnd   = s[Math.Clamp(best.End   + best.Shift, 0, s.Length - 1)].sec + 0.5;
                     }
                     approved++;
-                    sibRanges.Add((sib, validStart, validEnd));
-                    WriteBackRanges(sib, (validStart, validEnd));
+                    confirmed.Add((sib, validStart, validEnd));
                 }
 
                 if (approved < threshold)
@@ -1076,6 +1096,13 @@ internal sealed class IntroDetector : IDisposable
                     continue;
                 }
 
+                // Only a range that enough fingerprints confirmed is written to the siblings that
+                // confirmed it and to the reference.
+                foreach (var (sib, validStart, validEnd) in confirmed)
+                {
+                    sibRanges.Add((sib, validStart, validEnd));
+                    WriteBackRanges(sib, (validStart, validEnd));
+                }
                 sibRanges.Add((refSib, introStart, introEnd));
                 WriteBackRanges(refSib, (introStart, introEnd));
 
@@ -1084,10 +1111,15 @@ internal sealed class IntroDetector : IDisposable
                 if (krmr != null) curRanges.Add(krmr.Value);
             }
 
-            // The results are only published here; DrainPendingRanges applies them on the decoder
-            // thread, because this method runs on a worker.
-            _pendingSibRanges = sibRanges;
-            if (curRanges.Count > 0) _pendingCurRanges = curRanges;
+            // The results are only published here, and only while the episode that started the
+            // analysis is still open; DrainPendingRanges applies them on the decoder thread, because
+            // this method runs on a worker.
+            lock (_siblings)
+            {
+                if (generation != _generation) return;
+                _pendingSibRanges = sibRanges;
+                if (curRanges.Count > 0) _pendingCurRanges = curRanges;
+            }
         }
         catch (Exception ex)
         {
@@ -1442,7 +1474,7 @@ internal sealed class IntroDetector : IDisposable
 
     public void Dispose()
     {
-        SaveFingerprint();
+        lock (_siblings) SaveFingerprint();
         _filmIntro.Dispose();
     }
 }
