@@ -261,8 +261,8 @@ public class IntroRuleTests
     [Fact]
     public void ARangeThatTooFewFingerprintsConfirmIsNotWrittenBack()
     {
-        // Of seven episodes only the two longest open with the same 20 s still picture: the
-        // analysis asks 3 fingerprints to confirm it, and only those 2 do.
+        // Of seven episodes only A (the longest, so the reference) and B open with the same 20 s
+        // still picture: the analysis asks 3 fingerprints to confirm it, and only those 2 do.
         Action<byte[], double> Still(int episode) => (frame, t) =>
         {
             if (t < 20) Array.Fill(frame, (byte)128);
