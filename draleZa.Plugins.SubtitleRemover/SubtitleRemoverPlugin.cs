@@ -333,9 +333,9 @@ public sealed class SubtitleRemoverPlugin : IUIEffectPlugin, IVideoFilterPlugin,
 
         if (_enabled)
         {
-            // With a 30 px button, by + 15 is its vertical middle. The strike line is two pixels
+            // by + ButtonH / 2 is the button's vertical middle. The strike line is two pixels
             // thick.
-            var lineY = by + 15;
+            var lineY = by + ButtonH / 2;
             SDL.SDL_SetRenderDrawColor(r, 30, 30, 30, 255);
             SDL.SDL_RenderDrawLine(r, tx - 3, lineY, tx + tw + 3, lineY);
             SDL.SDL_RenderDrawLine(r, tx - 3, lineY + 1, tx + tw + 3, lineY + 1);
@@ -514,16 +514,16 @@ public sealed class SubtitleRemoverPlugin : IUIEffectPlugin, IVideoFilterPlugin,
         }
     }
 
-    [DllImport("SDL2_ttf", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(TtfLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern int TTF_Init();
 
-    [DllImport("SDL2_ttf", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(TtfLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr TTF_OpenFont(string file, int ptsize);
 
-    [DllImport("SDL2_ttf", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(TtfLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern void TTF_CloseFont(IntPtr font);
 
-    [DllImport("SDL2_ttf", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(TtfLib, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr TTF_RenderUTF8_Blended(IntPtr font, string text, SDL.SDL_Color color);
 
     private const string TtfLib = "SDL2_ttf";

@@ -57,7 +57,7 @@ public sealed class ThemeReloadPlugin : IUIEffectPlugin, IDisposable
     private bool _pressStartedOver;
     /// <summary>Czy kursor najedzony na przycisk.</summary>
     private bool _hovered;
-    /// <summary>Czy przycisk wciśnięty go teraz.</summary>
+    /// <summary>Czy przycisk jest teraz wciśnięty.</summary>
     private bool _pressed;
     /// <summary>
     /// Timestamp (Environment.TickCount64) do którego trwa "miganie" po kliknięciu.
@@ -119,7 +119,7 @@ public sealed class ThemeReloadPlugin : IUIEffectPlugin, IDisposable
         byte bgR, bgG, bgB, bgA;
         if (flash)
         {
-            // Szybkie miganie po kliknięciu – fala grynszu-limonkowego.
+            // Szybkie miganie po kliknięciu – fala zielono-limonkowa.
             double t = (Math.Sin((Environment.TickCount64 - (_flashUntilTicks - 600)) / 600.0 * Math.PI * 6) + 1) / 2;
             bgR = (byte)(40 + t * 60);
             bgG = (byte)(180 + t * 75);
