@@ -217,7 +217,6 @@ internal sealed class IntroDetector : IDisposable
         {
             Console.Error.WriteLine($"[Intro] Pobieranie fingerprintów serii '{seriesKey}' z serwera...");
             var fps = await _server!.GetIntroFingerprintsAsync(seriesKey);
-            string ownEp = episodeKey;
             int added = 0;
             int knownCount = 0;
 
@@ -232,7 +231,7 @@ internal sealed class IntroDetector : IDisposable
                     var fp = DecodeIfpBase64(dataB64);
                     if (fp == null || fp.Samples.Length < MinSeqForSave) continue;
 
-                    if (string.Equals(ep, ownEp, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(ep, episodeKey, StringComparison.OrdinalIgnoreCase))
                     {
                         // Własny fingerprint z serwera — znane czołówki, nie rodzeństwo (patrz SetSeriesContext)
                         if (fp.Ranges.Count > 0 && IntroRanges.Count == 0)
@@ -252,7 +251,7 @@ internal sealed class IntroDetector : IDisposable
                     // second time.
                     if (_loadedEpisodeKeys.Contains(ep) || _loadedEpisodeKeys.Contains(sanitized)) continue;
 
-                    lock (_siblings) _siblings.Add(fp);
+                    _siblings.Add(fp);
                     _siblingsChangedAt = Environment.TickCount64;
                     _loadedEpisodeKeys.Add(ep);
                     _loadedEpisodeKeys.Add(sanitized);
@@ -311,10 +310,10 @@ internal sealed class IntroDetector : IDisposable
 
         _lastCheckTicks = Environment.TickCount64;
         var sig = ComputeSignature(yPlane, width, height, yStride);
-        byte audioModValue = 0;
+        byte rms;
         lock (_audioLock)
-            audioModValue = (byte)Math.Clamp(_audioRms * 1000, 0, 255);
-        _seq.Add(((float)clock, sig, audioModValue));
+            rms = (byte)Math.Clamp(_audioRms * 1000, 0, 255);
+        _seq.Add(((float)clock, sig, rms));
 
         // Po ScanSeconds zapisz fingerprint na dysk - zawsze, nawet gdy analiza
         // czołówki jeszcze trwa, żeby odcinki było widać dla rodzeństwa.
@@ -623,8 +622,8 @@ internal sealed class IntroDetector : IDisposable
 
     private static int BestShift((float sec, byte[] sig, byte rms)[] cur, FpData sib)
     {
-        var s2 = sib.Samples;
-        byte[]? msk = sib.Mask;
+        var sibSamples = sib.Samples;
+        byte[]? mask = sib.Mask;
         double maxDiff = MaxDiffFor(sib);
         // Only the first 480 samples (about 4 min at 500 ms) are aligned, which limits cost to 61
         // shifts × 480 comparisons.
@@ -638,7 +637,7 @@ internal sealed class IntroDetector : IDisposable
             for (int i = 0; i < winLen; i++)
             {
                 int j = i + shift;
-                if (j >= 0 && j < s2.Length && SimilarMask(cur[i], s2[j], msk, maxDiff)) { run++; if (run > bestRun) bestRun = run; }
+                if (j >= 0 && j < sibSamples.Length && SimilarMask(cur[i], sibSamples[j], mask, maxDiff)) { run++; if (run > bestRun) bestRun = run; }
                 else run = 0;
             }
             // Ties keep the earliest shift tried, starting at -MaxShiftSamples, because only a
@@ -656,8 +655,8 @@ internal sealed class IntroDetector : IDisposable
     // Ciągłe przedziały dopasowania przy stałym przesunięciu animacji (shift).
     private List<(double Start, double End)> MatchContiguousRuns((float sec, byte[] sig, byte rms)[] cur, FpData sib, int shift)
     {
-        var s2 = sib.Samples;
-        byte[]? msk = sib.Mask;
+        var sibSamples = sib.Samples;
+        byte[]? mask = sib.Mask;
         double maxDiff = MaxDiffFor(sib);
         // Half a sample interval in seconds is added to the last match, so the range covers that
         // sample's whole period.
@@ -675,7 +674,7 @@ internal sealed class IntroDetector : IDisposable
                 // not really have ended, so it is dropped.
                 if (end <= ScanSeconds - 30) // wykryte w ciągu 30s przed końcem skanowania — odrzuć
                 {
-                    runs.Add(((double)cur[runStart].sec, end));
+                    runs.Add((cur[runStart].sec, end));
                 }
             }
             runStart = -1;
@@ -685,7 +684,7 @@ internal sealed class IntroDetector : IDisposable
         for (int i = 0; i < cur.Length; i++)
         {
             int j = i + shift;
-            bool match = j >= 0 && j < s2.Length && SimilarMask(cur[i], s2[j], msk, maxDiff);
+            bool match = j >= 0 && j < sibSamples.Length && SimilarMask(cur[i], sibSamples[j], mask, maxDiff);
             if (match)
             {
                 if (runStart < 0) runStart = i;
@@ -744,20 +743,20 @@ internal sealed class IntroDetector : IDisposable
         (float sec, byte[] sig, byte rms)[] cur, FpData sib,
         double sibIntroStart, double sibIntroEnd)
     {
-        var s2 = sib.Samples;
-        byte[]? msk = sib.Mask;
+        var sibSamples = sib.Samples;
+        byte[]? mask = sib.Mask;
         double maxDiff = MaxDiffFor(sib);
         double step = SampleIntervalMs / 1000.0;
         int from = 0;
         if (sibIntroStart > 0)
         {
-            for (int i = 0; i < s2.Length; i++)
-                if (s2[i].sec >= sibIntroStart) { from = i; break; }
+            for (int i = 0; i < sibSamples.Length; i++)
+                if (sibSamples[i].sec >= sibIntroStart) { from = i; break; }
         }
         int to = -1;
-        for (int i = 0; i < s2.Length; i++)
+        for (int i = 0; i < sibSamples.Length; i++)
         {
-            if (s2[i].sec > sibIntroEnd) break;
+            if (sibSamples[i].sec > sibIntroEnd) break;
             to = i;
         }
         if (to - from + 1 < MinRunSamples) return null;
@@ -780,7 +779,7 @@ internal sealed class IntroDetector : IDisposable
 
             int good = 0;
             for (int i = lo; i <= hi; i++)
-                if (SimilarMask(cur[i - shift], s2[i], msk, maxDiff)) good++;
+                if (SimilarMask(cur[i - shift], sibSamples[i], mask, maxDiff)) good++;
 
             double frac = (double)good / overlap;
             if (frac > bestFrac)
@@ -809,7 +808,7 @@ internal sealed class IntroDetector : IDisposable
         // KnownIntroExtSamples (about 20 s) past the overlap.
         for (int i = overlapIdx - 1; i >= 0 && i + bestShift >= 0 && overlapIdx - i <= KnownIntroExtSamples; i--)
         {
-            if (SimilarMask(cur[i], s2[i + bestShift], msk, maxDiff))
+            if (SimilarMask(cur[i], sibSamples[i + bestShift], mask, maxDiff))
             {
                 extStart = i;
                 missR = 0;
@@ -819,18 +818,18 @@ internal sealed class IntroDetector : IDisposable
             {
                 missR++;
                 totalR++;
-                // Stop after more than 6 misses in a row, or once 12 samples were checked and
-                // misses outnumber matches.
-                if (missR > 6 || (matchesR + totalR >= 12 && totalR > matchesR)) break;
+                // Stop after more than DivergeSamples misses in a row, or once 12 samples were
+                // checked and misses outnumber matches.
+                if (missR > DivergeSamples || (matchesR + totalR >= 12 && totalR > matchesR)) break;
             }
         }
 
         // Ekstrapolacja w przód
         int extEnd = overlapEnd;
         int missF = 0, matchesF = 0, totalF = 0;
-        for (int i = overlapEnd + 1; i < cur.Length && i + bestShift < s2.Length && i - overlapEnd <= KnownIntroExtSamples; i++)
+        for (int i = overlapEnd + 1; i < cur.Length && i + bestShift < sibSamples.Length && i - overlapEnd <= KnownIntroExtSamples; i++)
         {
-            if (SimilarMask(cur[i], s2[i + bestShift], msk, maxDiff))
+            if (SimilarMask(cur[i], sibSamples[i + bestShift], mask, maxDiff))
             {
                 extEnd = i;
                 missF = 0;
@@ -840,7 +839,7 @@ internal sealed class IntroDetector : IDisposable
             {
                 missF++;
                 totalF++;
-                if (missF > 6 || (matchesF + totalF >= 12 && totalF > matchesF)) break;
+                if (missF > DivergeSamples || (matchesF + totalF >= 12 && totalF > matchesF)) break;
             }
         }
 
@@ -1066,9 +1065,9 @@ internal sealed class IntroDetector : IDisposable
                             approved++;
                         continue;
                     }
-                    var krm = MatchKnownIntro(sib.Samples, refSib, introStart, introEnd);
+                    var sibMatch = MatchKnownIntro(sib.Samples, refSib, introStart, introEnd);
                     double validStart, validEnd;
-                    if (krm != null) { (validStart, validEnd) = krm.Value; }
+                    if (sibMatch != null) { (validStart, validEnd) = sibMatch.Value; }
                     else
                     {
                         int overlap = 0;
@@ -1107,8 +1106,8 @@ internal sealed class IntroDetector : IDisposable
                 WriteBackRanges(refSib, (introStart, introEnd));
 
                 // Ekstrapolacja tego przedziału na bieżący odcinek
-                var krmr = MatchKnownIntro(cur, refSib, introStart, introEnd);
-                if (krmr != null) curRanges.Add(krmr.Value);
+                var curMatch = MatchKnownIntro(cur, refSib, introStart, introEnd);
+                if (curMatch != null) curRanges.Add(curMatch.Value);
             }
 
             // The results are only published here, and only while the episode that started the
@@ -1242,22 +1241,22 @@ internal sealed class IntroDetector : IDisposable
             // The payload and keys are captured before the task starts, because _seq and the keys
             // can change through Reset on this thread.
             string dataB64 = EncodeIfpBase64(_seq, IntroRanges);
-            string sk = _seriesKey;
-            string ek = _episodeKey;
+            string seriesKey = _seriesKey;
+            string episodeKey = _episodeKey;
             int count = _seq.Count;
             Console.Error.WriteLine($"[Intro] Wysyłanie fingerprintu na serwer — próbek: {count}, czas: {(_seq.Count > 0 ? _seq[^1].sec : 0):F1}s{rangeDesc}");
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    bool ok = await _server!.UploadIntroFingerprintAsync(sk, ek, dataB64);
+                    bool ok = await _server!.UploadIntroFingerprintAsync(seriesKey, episodeKey, dataB64);
                     Console.Error.WriteLine(ok
-                        ? $"[Intro] Fingerprint wysłany na serwer OK (odc. '{ek}', {count} próbek)"
-                        : $"[Intro] Wysyłanie fingerprintu na serwer NIE powiodło się (odc. '{ek}')");
+                        ? $"[Intro] Fingerprint wysłany na serwer OK (odc. '{episodeKey}', {count} próbek)"
+                        : $"[Intro] Wysyłanie fingerprintu na serwer NIE powiodło się (odc. '{episodeKey}')");
                 }
                 catch (Exception ex)
                 {
-                    Console.Error.WriteLine($"[Intro] Błąd wysyłania fingerprintu na serwer: " + ex.Message);
+                    Console.Error.WriteLine("[Intro] Błąd wysyłania fingerprintu na serwer: " + ex.Message);
                 }
             });
         }
@@ -1408,10 +1407,10 @@ internal sealed class IntroDetector : IDisposable
                     ranges.Add((rStart, rEnd));
                 }
             }
-            else if (sectionMagic == IfpMaskMagic && remaining - processed >= 64)
+            else if (sectionMagic == IfpMaskMagic && remaining - processed >= SigSize)
             {
                 byte[] loadedMask = r.ReadBytes(SigSize);
-                processed += 64;
+                processed += SigSize;
                 if (loadedMask.Length == SigSize) mask = loadedMask;
             }
             else break; // nieznana sekcja — zakończ bez błędów

@@ -86,11 +86,11 @@ namespace draleZa.Plugins.Visualization
             SDL.SDL_RenderClear(renderer);
 
             int baseY = height / 2;
-            int colW = width - 40;
+            int drawW = width - 40;
             int startX = 20;
             // This is the horizontal width given to each history row. At width 1280 it is 1240 /
             // 80 = 15.5 pixels.
-            float colH = colW / (float)HistoryLen;
+            float rowW = drawW / (float)HistoryLen;
 
             // Draw from oldest to newest (rolling)
             for (int h = 0; h < HistoryLen; h++)
@@ -105,7 +105,7 @@ namespace draleZa.Plugins.Visualization
                 byte blue = (byte)(100 + 120 * (1 - t));
                 byte alpha = (byte)(200 + 55 * (1 - t));
 
-                int xBase = startX + (int)(h * colH);
+                int xBase = startX + (int)(h * rowW);
 
                 for (int i = 0; i < BinCount - 1; i++)
                 {
@@ -114,9 +114,9 @@ namespace draleZa.Plugins.Visualization
 
                     int y1 = baseY - (int)(v1 * height * 0.35f);
                     int y2 = baseY - (int)(v2 * height * 0.35f);
-                    // Each row's 64 bins are squeezed into its colH-wide slot.
-                    int x1 = xBase + (int)(i * colH / BinCount);
-                    int x2 = xBase + (int)((i + 1) * colH / BinCount);
+                    // Each row's 64 bins are squeezed into its rowW-wide slot.
+                    int x1 = xBase + (int)(i * rowW / BinCount);
+                    int x2 = xBase + (int)((i + 1) * rowW / BinCount);
 
                     SDL.SDL_SetRenderDrawColor(renderer, red, green, blue, alpha);
                     SDL.SDL_RenderDrawLine(renderer, x1, y1, x2, y2);
@@ -129,10 +129,10 @@ namespace draleZa.Plugins.Visualization
             int prevY = baseY;
             for (int i = 0; i < BinCount; i++)
             {
-                // The live wave uses the full colW and a 0.4 height factor, so it stands above the
+                // The live wave uses the full drawW and a 0.4 height factor, so it stands above the
                 // 0.35-scaled history rows.
                 float v = Math.Clamp(_display[i] / max, 0, 1);
-                int x = startX + i * colW / (BinCount - 1);
+                int x = startX + i * drawW / (BinCount - 1);
                 int y = baseY - (int)(v * height * 0.4f);
                 if (i > 0)
                     SDL.SDL_RenderDrawLine(renderer, prevX, prevY, x, y);
